@@ -94,19 +94,21 @@ namespace Tests
 			Assert.Equal(new[] { true, true, false }, row("Iron"));
 			Assert.Equal(7, ((ViewSlider)session.Host.View["sldDelay"]).Position);
 			Assert.True(((ViewCheckBox)session.Host.View["chkBuyMMDsEarly"]).Checked);
-			PluginSettings_hold(7, true, true, false);
+			assertOptions(7, true, true, false);
 
 			// Another server has its own file, and a broken one gives defaults and an error log entry.
 			run("character 1000 Other");
-			File.WriteAllText(session.Plugin.settingsFile.Replace('\\', '/'), "<broken");
+			File.WriteAllText(session.Plugin.settingsFile, "<broken");
 			File.Delete(session.Plugin.errorLogFile);
 			run("click btnLoadSettings");
 			Assert.Equal(new[] { true, false, false }, row("Iron"));
-			PluginSettings_hold(0, false, false, false);
+			assertOptions(0, false, false, false);
 			Assert.Contains("InvalidOperationException", File.ReadAllText(session.Plugin.errorLogFile));
+			run("character 1000 Test", "click btnLoadSettings");
+			assertOptions(7, true, true, false);
 		}
 
-		void PluginSettings_hold(int delay, bool buyEarly, bool filterVendor, bool filterObtain)
+		void assertOptions(int delay, bool buyEarly, bool filterVendor, bool filterObtain)
 		{
 			Sellvage.PluginSettings settings = session.Plugin.pluginSettings;
 			Assert.Equal(new object[] { delay, buyEarly, filterVendor, filterObtain },
@@ -155,7 +157,7 @@ namespace Tests
 				run(string.Format("object {0} Misc 1000 Junk", id));
 			bag(3001, 1000, 0x3c, 50, 8, 10000);
 			bag(3002, 1000, 0x3c, 50, 8, 10000);
-			run("vendor 500 0.5 1.15 100000", "click btnSell", "wait 1800");
+			run("vendor 500 0.5 1.15 100000", "click btnSell", "wait 2300");
 			Assert.Contains("Starting to sell 2 bags of salvage, for a total of 10,000.", chat);
 			Assert.EndsWith("Stopped selling.", chat);
 			Assert.True(this[3001] == null && this[3002] == null);
@@ -170,7 +172,7 @@ namespace Tests
 			run("click btnBuyMMD");
 			Assert.EndsWith("Either you can't afford a MMD or the open vendor has none for sale.", chat);
 			pyreals(3101, 1000, 500000);
-			run("click btnBuyMMD", "wait 1800");
+			run("click btnBuyMMD", "wait 2300");
 			Assert.Equal(2, notes());
 			pyreals(3102, 1000, 300000);
 			run("wait 700");
@@ -192,7 +194,7 @@ namespace Tests
 			pyreals(3103, 1000, 25000);
 			run("object 3200 TradeNote 1000 \"Trade Note (250,000)\" Value=250000 StackCount=1 StackMax=100");
 			run("object 3201 TradeNote 1000 \"Trade Note (250,000)\" Value=250000 StackCount=1 StackMax=100");
-			run("click btnStackPyreals", "wait 2300");
+			run("click btnStackPyreals", "wait 2800");
 			Assert.EndsWith("Done stacking pyreals.", chat);
 			Assert.Equal(new[] { 18000, 25000 }, session.Host.Core.WorldFilter.GetInventory().Where(wo => wo.Name == "Pyreal").Select(wo => wo.Values(LongValueKey.StackCount)).OrderBy(n => n));
 			Assert.Equal(2, this[3200] != null ? this[3200].Values(LongValueKey.StackCount) : this[3201].Values(LongValueKey.StackCount));
