@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using Xunit;
@@ -51,7 +52,7 @@ namespace Tests
 
 		void bag(int id, int container, int material, int units, double workmanship, int value)
 		{
-			run(string.Format("object {0} Salvage {1} Bag Material={2} UsesRemaining={3} SalvageWorkmanship={4} Value={5}", id, container, material, units, workmanship, value));
+			run(string.Format(CultureInfo.InvariantCulture, "object {0} Salvage {1} Bag Material={2} UsesRemaining={3} SalvageWorkmanship={4} Value={5}", id, container, material, units, workmanship, value));
 		}
 
 		void pyreals(int id, int container, int count)
