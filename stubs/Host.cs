@@ -379,16 +379,17 @@ namespace Decal.Adapter.Wrappers
 		private void moveCount(WorldObject from, WorldObject to, int count)
 		{
 			int unitValue = from.Values(LongValueKey.Value) / Math.Max(1, from.Values(LongValueKey.StackCount, 1));
-			foreach(WorldObject wo in new WorldObject[] { from, to })
-			{
-				if(wo == null)
-					continue;
-				int change = wo == from ? -count : count;
-				wo.SetValue(LongValueKey.StackCount, wo.Values(LongValueKey.StackCount, 1) + change);
-				wo.SetValue(LongValueKey.Value, wo.Values(LongValueKey.Value) + change * unitValue);
-				if(wo.Values(LongValueKey.StackCount) <= 0)
-					world.remove(wo.Id);
-			}
+			addToStack(from, -count, unitValue);
+			if(to != null)
+				addToStack(to, count, unitValue);
+		}
+
+		private void addToStack(WorldObject wo, int count, int unitValue)
+		{
+			wo.SetValue(LongValueKey.StackCount, wo.Values(LongValueKey.StackCount, 1) + count);
+			wo.SetValue(LongValueKey.Value, wo.Values(LongValueKey.Value) + count * unitValue);
+			if(wo.Values(LongValueKey.StackCount) <= 0)
+				world.remove(wo.Id);
 		}
 	}
 
