@@ -378,9 +378,9 @@ namespace Sellvage
 				{
 					faceValue = item.Value.Values(LongValueKey.Value, 0L);
 					// The penalty is the vendor markup on trade notes. Example: a 250000 note
-					// costs 287500 pyreals. The first vendor item whose face value is at least min
-					// and whose marked up cost fits in max is chosen, whatever its item class.
-					if(faceValue >= min && faceValue * TRADENOTEPENALTY <= max)
+					// costs 287500 pyreals. The first MMD that the vendor sells whose face value is
+					// at least min and whose marked up cost fits in max is chosen.
+					if(itemIsMMD(Core.WorldFilter[item.Value.Id]) && faceValue >= min && faceValue * TRADENOTEPENALTY <= max)
 					{
 						guid = item.Value.Id;
 						value = (long)(faceValue * TRADENOTEPENALTY);

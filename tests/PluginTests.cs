@@ -168,7 +168,7 @@ namespace Tests
 		[Fact]
 		public void BuyMMDsBuysWhileThePyrealsCoverTheCost()
 		{
-			run("object 501 TradeNote 500 \"Trade Note (250,000)\" Value=250000 StackCount=1 StackMax=100", "vendor 500 0.5 1.15 100000");
+			run("object 502 Misc 500 Statue Value=260000", "object 501 TradeNote 500 \"Trade Note (250,000)\" Value=250000 StackCount=1 StackMax=100", "vendor 500 0.5 1.15 100000");
 			pyreals(3100, 1000, 100000);
 			run("click btnBuyMMD");
 			Assert.EndsWith("Either you can't afford a MMD or the open vendor has none for sale.", chat);
