@@ -97,13 +97,13 @@ namespace Sellvage
 		{
 			// Each item counted by itemIsInMainPack takes one slot, so the result can go below
 			// zero if the main pack holds more than 102 items.
-			int containers = 102; // all slots, except the two at which our pack and the trinket pouch are equipped.
+			int freeSlots = 102; // all slots, except the two at which our pack and the trinket pouch are equipped.
 			foreach(WorldObject wo in Core.WorldFilter.GetInventory())
 			{
 				if(itemIsInMainPack(wo))
-					containers--;
+					freeSlots--;
 			}
-			return containers;
+			return freeSlots;
 		}
 
 		private bool itemIsInInventory(WorldObject wo)
